@@ -293,7 +293,8 @@ internal partial class DesktopWindow : Form {
     }
     protected override void OnHandleCreated(EventArgs e) {
         base.OnHandleCreated(e);
-        ApplyTheme("dark");
+        // A recreated handle (ShowInTaskbar changes recreate it) keeps the current theme.
+        ApplyTheme(theme);
         UpdateCorners();
     }
     protected override void OnResize(EventArgs e) {
