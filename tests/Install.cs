@@ -20,11 +20,12 @@ static class Install {
         return folder;
     }
 
-    /// <summary>A fresh install folder holding a copy of dist/.</summary>
+    /// <summary>A fresh install folder holding a copy of dist/ without what runs left there.</summary>
     internal static string Copy() {
         string root = Folder();
         foreach (string file in Directory.GetFiles(Dist, "*", SearchOption.AllDirectories)) {
             string target = root + file.Substring(Dist.Length);
+            if (target.StartsWith(Path.Combine(root, "data")) || target.StartsWith(Path.Combine(root, "tests"))) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }

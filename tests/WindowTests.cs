@@ -24,6 +24,25 @@ public class WindowTests {
             Assert.True(Running(app.WindowPid));
             Assert.Contains("映仓窗口.exe", File.ReadAllText("/proc/" + app.WindowPid + "/cmdline"));
             Assert.False(File.Exists(app.Data("ui.log")));
+            app.Page("{\"type\":\"close-confirmation-ready\"}");
+            app.Page("{\"type\":\"window-action\",\"action\":\"quit\"}");
+            Install.WaitFor(() => Install.Processes(app.Root).Count == 0, "the service and the window to end");
+            Assert.False(File.Exists(app.Data("config.json")));
+        }
+    }
+
+    [Fact]
+    public void WritesAFailedStartToTheLogAndCloses() {
+        string root = Install.Copy();
+        try {
+            using (var window = Install.Start("mono", "\"" + Path.Combine(root, "tools", "desktop", "映仓窗口.exe") + "\" http://127.0.0.1:9/")) {
+                Install.WaitFor(() => File.Exists(Path.Combine(root, "data", "ui.log")), "ui.log");
+                Install.WaitFor(() => { Install.X("key Return"); return window.WaitForExit(500); }, "the window to close");
+            }
+            Assert.Contains("HttpRequestException", File.ReadAllText(Path.Combine(root, "data", "ui.log")));
+        } finally {
+            Install.Kill(root);
+            Directory.Delete(root, true);
         }
     }
 

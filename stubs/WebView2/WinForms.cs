@@ -8,6 +8,8 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.WinForms {
     public class WebView2 : Control {
+        public WebView2() { ResizeRedraw = true; }
+
         public CoreWebView2 CoreWebView2 { get; private set; }
 
         public Color DefaultBackgroundColor {
