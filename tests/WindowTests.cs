@@ -94,7 +94,13 @@ public class WindowTests {
             app.State(s => (bool)s["tray_menu_open"]);
             app.Page("{\"type\":\"verify-tray-action\",\"action\":\"open\"}");
             app.State(s => !(bool)s["in_tray"] && (bool)s["visible"]);
+            // The page and the service are separate channels: the picker command waits until the
+            // window has recorded a state after the verify-next-folder message.
+            string stateFile = Path.Combine(app.Root, "tests", "evidence", "window", "state.json");
+            DateTime recorded = File.GetLastWriteTimeUtc(stateFile);
             app.Page("{\"type\":\"verify-next-folder\"}");
+            app.Page("{\"type\":\"verify-window\"}");
+            Install.WaitFor(() => File.GetLastWriteTimeUtc(stateFile) > recorded, "the verify-next-folder message");
             string folder = Path.Combine(app.Root, "downloads");
             int picked = app.Send("choose_folder", Install.Json.Serialize(new { path = folder }));
             string record = Path.Combine(app.Root, "tests", "evidence", "search-fix", "folder-picker.json");
