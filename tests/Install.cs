@@ -82,6 +82,7 @@ static class Install {
 
     internal static void Kill(string folder) {
         foreach (int pid in Processes(folder)) try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } catch (InvalidOperationException) { }
+        WaitFor(() => Processes(folder).Count == 0, "the processes to end");
     }
 
     internal static string Sha(string file) {
