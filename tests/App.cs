@@ -81,6 +81,11 @@ sealed class App : IDisposable {
         return state;
     }
 
+    /// <summary>Waits for the service and the window to end by themselves.</summary>
+    internal void AwaitEnd() {
+        Install.WaitFor(() => Install.Processes(Root).Count == 0, "the service and the window to end");
+    }
+
     public void Dispose() {
         Install.Kill(Root);
         try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }

@@ -29,7 +29,6 @@ static class Install {
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }
-        Run("chmod", "+x \"" + Path.Combine(root, "runtime", "pythonw.exe") + "\"");
         return root;
     }
 

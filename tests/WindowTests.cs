@@ -26,7 +26,7 @@ public class WindowTests {
             Assert.False(File.Exists(app.Data("ui.log")));
             app.Page("{\"type\":\"close-confirmation-ready\"}");
             app.Page("{\"type\":\"window-action\",\"action\":\"quit\"}");
-            Install.WaitFor(() => Install.Processes(app.Root).Count == 0, "the service and the window to end");
+            app.AwaitEnd();
             Assert.False(File.Exists(app.Data("config.json")));
         }
     }
@@ -120,7 +120,7 @@ public class WindowTests {
             app.Page("{\"type\":\"window-action\",\"action\":\"close\"}");
             Assert.Equal(false, app.Posted("close-requested")["force"]);
             app.Page("{\"type\":\"window-action\",\"action\":\"quit\",\"remember\":true}");
-            Install.WaitFor(() => Install.Processes(app.Root).Count == 0, "the service and the window to end");
+            app.AwaitEnd();
             Assert.Equal("quit", Install.Parse(File.ReadAllText(app.Data("config.json")))["close_action"]);
             Assert.Equal(0, Install.Mono(guard, app.Root));
         }
