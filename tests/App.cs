@@ -64,9 +64,9 @@ sealed class App : IDisposable {
     }
 
     /// <summary>Waits for a message the window posted to the page.</summary>
-    internal Dictionary<string, object> Posted(string type, Func<Dictionary<string, object>, bool> match = null) {
+    internal Dictionary<string, object> Posted(string type, Func<Dictionary<string, object>, bool> match = null, int seconds = 30) {
         Dictionary<string, object> found = null;
-        Install.WaitFor(() => (found = Lines(Data("ui-webview", "host-to-page.txt")).LastOrDefault(m => (string)m["type"] == type && (match == null || match(m)))) != null, type);
+        Install.WaitFor(() => (found = Lines(Data("ui-webview", "host-to-page.txt")).LastOrDefault(m => (string)m["type"] == type && (match == null || match(m)))) != null, type, seconds);
         return found;
     }
 

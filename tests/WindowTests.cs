@@ -140,6 +140,24 @@ public class WindowTests {
     }
 
     [Fact]
+    public void LoginPanelClosesWhenTheLastSyncTimesOut() {
+        using (var app = new App()) {
+            App.Result(app.Command("show_account", "{\"account\":\"dave1\",\"mode\":\"login\"}"));
+            int service = Install.Processes(app.Root).Find(pid => pid != app.WindowPid);
+            // A stopped service takes the connection but never answers, so the sync waits out the
+            // client's 100 s timeout.
+            Install.Run("kill", "-STOP " + service);
+            try {
+                Install.Click(Install.Window("返回下载器"));
+                Assert.Equal(false, app.Posted("account-panel-closed", m => (string)m["account"] == "dave1", 130)["resume"]);
+            } finally {
+                Install.Run("kill", "-CONT " + service);
+            }
+            Assert.True(Running(app.WindowPid));
+        }
+    }
+
+    [Fact]
     public void ChatViewReportsItsStateAndHistoryUntilReleased() {
         using (var app = new App()) {
             var opened = App.Result(app.Command("open_chat", "{\"account\":\"carol1\"}"));

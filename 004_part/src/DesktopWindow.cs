@@ -740,32 +740,37 @@ internal partial class DesktopWindow : Form {
         CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, profile, options);
         WebView2 view = new WebView2 { Dock = DockStyle.Fill, Visible = true, DefaultBackgroundColor = Color.White };
         accountArea.Controls.Add(view);
-        await view.EnsureCoreWebView2Async(environment);
-        view.CoreWebView2.IsMuted = true;
-        view.CoreWebView2.Settings.IsStatusBarEnabled = false;
-        view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
-        view.CoreWebView2.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) {
-            e.Handled = true; Uri uri;
-            // Popups are never opened as new windows. Only https links on douyin.com or its
-            // subdomains are followed, and they load in the same view.
-            if (Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) && uri.Scheme == "https" && (uri.Host == "douyin.com" || uri.Host.EndsWith(".douyin.com"))) view.CoreWebView2.Navigate(e.Uri);
-        };
-        string targetText = await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Target.getTargetInfo", "{}");
-        Dictionary<string, object> info = json.Deserialize<Dictionary<string, object>>(targetText);
-        string targetId = (string)((Dictionary<string, object>)info["targetInfo"])["targetId"];
-        string portFile = Path.Combine(profile, "DevToolsActivePort");
-        // The port file may be written either in the profile root or in its EBWebView subfolder.
-        // The wait lasts up to 50 × 100 ms = 5 s. If the file never appears, ReadAllLines throws
-        // and the account is not cached.
-        if (!File.Exists(portFile)) portFile = Path.Combine(profile, "EBWebView", "DevToolsActivePort");
-        for (int attempt = 0; attempt < 50 && !File.Exists(portFile); attempt++) await Task.Delay(100);
-        string[] lines = File.ReadAllLines(portFile);
-        // The first line of the port file is the port and the second is the browser target path.
-        // The page target id lets the service connect to this exact view.
-        object result = new { port = int.Parse(lines[0]), path = lines[1], targetId };
-        accountViews[account] = view;
-        accountConnections[account] = result;
-        return result;
+        try {
+            await view.EnsureCoreWebView2Async(environment);
+            view.CoreWebView2.IsMuted = true;
+            view.CoreWebView2.Settings.IsStatusBarEnabled = false;
+            view.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
+            view.CoreWebView2.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) {
+                e.Handled = true; Uri uri;
+                // Popups are never opened as new windows. Only https links on douyin.com or its
+                // subdomains are followed, and they load in the same view.
+                if (Uri.TryCreate(e.Uri, UriKind.Absolute, out uri) && uri.Scheme == "https" && (uri.Host == "douyin.com" || uri.Host.EndsWith(".douyin.com"))) view.CoreWebView2.Navigate(e.Uri);
+            };
+            string targetText = await view.CoreWebView2.CallDevToolsProtocolMethodAsync("Target.getTargetInfo", "{}");
+            Dictionary<string, object> info = json.Deserialize<Dictionary<string, object>>(targetText);
+            string targetId = (string)((Dictionary<string, object>)info["targetInfo"])["targetId"];
+            string portFile = Path.Combine(profile, "DevToolsActivePort");
+            // The port file may be written either in the profile root or in its EBWebView subfolder.
+            // The wait lasts up to 50 × 100 ms = 5 s. If the file never appears, ReadAllLines throws,
+            // the account is not cached and its view is disposed.
+            if (!File.Exists(portFile)) portFile = Path.Combine(profile, "EBWebView", "DevToolsActivePort");
+            for (int attempt = 0; attempt < 50 && !File.Exists(portFile); attempt++) await Task.Delay(100);
+            string[] lines = File.ReadAllLines(portFile);
+            // The first line of the port file is the port and the second is the browser target path.
+            // The page target id lets the service connect to this exact view.
+            object result = new { port = int.Parse(lines[0]), path = lines[1], targetId };
+            accountViews[account] = view;
+            accountConnections[account] = result;
+            return result;
+        } catch (Exception) {
+            view.Dispose();
+            throw;
+        }
     }
     private async Task ShowAccount(string account, string mode) {
         if (inTray) RestoreFromTray();
@@ -811,8 +816,8 @@ internal partial class DesktopWindow : Form {
                 string result = await Request("account", new { action = "sync-login", account, since = sync.Since });
                 JavaScriptSerializer serializer = json;
                 var data = serializer.Deserialize<Dictionary<string, object>>(result);
-                if ((bool)data["finished"] && !(bool)data["confirmed"]) await Request("account", new { action = "check", account });
-            } catch (HttpRequestException) { }
+                if (data.ContainsKey("finished") && (bool)data["finished"] && !(data.ContainsKey("confirmed") && (bool)data["confirmed"])) await Request("account", new { action = "check", account });
+            } catch (HttpRequestException) { } catch (TaskCanceledException) { }
         }
         if (closing || web.CoreWebView2 == null) return;
         web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = "account-panel-closed", account, mode, resume }));
@@ -867,6 +872,7 @@ internal partial class DesktopWindow : Form {
                 web.CoreWebView2.PostWebMessageAsJson(json.Serialize(new { type = "account-updated", account }));
             }
         } catch (HttpRequestException) {
+        } catch (TaskCanceledException) {
         } catch (InvalidOperationException) {
         } catch (COMException) {
         } finally {
