@@ -393,9 +393,8 @@ internal partial class DesktopWindow : Form {
     /// set, a different PID is ignored, so the first service seen stays the one that is tracked.
     /// </summary>
     private async Task RememberService(HttpClient client) {
-        JavaScriptSerializer serializer = json;
         string healthText = await client.GetStringAsync(new Uri(address, "/health"));
-        Dictionary<string, object> health = serializer.Deserialize<Dictionary<string, object>>(healthText);
+        Dictionary<string, object> health = json.Deserialize<Dictionary<string, object>>(healthText);
         if (health.ContainsKey("name") && (string)health["name"] == "映仓") {
             int pid = Convert.ToInt32(health["pid"]);
             if (servicePid == 0 || servicePid == pid) { servicePid = pid; using (Process owned = OwnedService()) if (owned != null) serviceStarted = owned.StartTime.ToUniversalTime().Ticks; }
@@ -628,11 +627,10 @@ internal partial class DesktopWindow : Form {
     /// gets a reply, with `error` set when it threw. Failures are written to data/ui.log.
     /// </summary>
     private async Task BridgeLoop() {
-        var serializer = json;
         while (!closing) {
             bool failed = false;
             try {
-                Dictionary<string, object> polled = serializer.Deserialize<Dictionary<string, object>>(await Request("desktop/commands"));
+                Dictionary<string, object> polled = json.Deserialize<Dictionary<string, object>>(await Request("desktop/commands"));
                 foreach (Dictionary<string, object> command in (System.Collections.IEnumerable)polled["commands"]) {
                     string id = (string)command["id"], action = (string)command["action"];
                     var values = (Dictionary<string, object>)command["values"];
@@ -704,7 +702,7 @@ internal partial class DesktopWindow : Form {
                             IntPtr handle = new IntPtr((long)explorer.HWND);
                             BringForward(handle);
                             if (GetForegroundWindow() == handle) return new { ok = true, foreground = true, path = folder, hwnd = handle.ToInt64() };
-                        } catch (System.Runtime.InteropServices.COMException) { } catch (ArgumentException) { } finally {
+                        } catch (COMException) { } catch (ArgumentException) { } finally {
                             if (explorer != null && Marshal.IsComObject(explorer)) Marshal.ReleaseComObject(explorer);
                         }
                     }
@@ -814,8 +812,7 @@ internal partial class DesktopWindow : Form {
         if (mode == "login" && sync != null) {
             try {
                 string result = await Request("account", new { action = "sync-login", account, since = sync.Since });
-                JavaScriptSerializer serializer = json;
-                var data = serializer.Deserialize<Dictionary<string, object>>(result);
+                var data = json.Deserialize<Dictionary<string, object>>(result);
                 if (data.ContainsKey("finished") && (bool)data["finished"] && !(data.ContainsKey("confirmed") && (bool)data["confirmed"])) await Request("account", new { action = "check", account });
             } catch (HttpRequestException) { } catch (TaskCanceledException) { }
         }
@@ -863,8 +860,7 @@ internal partial class DesktopWindow : Form {
             if (pairs.Count > 0) using (SHA256 sha = SHA256.Create()) digest = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(string.Join(";", pairs))));
             if (!sync.Observe(digest, LoginTime())) return;
             string result = await Request("account", new { action = "sync-login", account, since = sync.Since });
-            JavaScriptSerializer serializer = json;
-            var data = serializer.Deserialize<Dictionary<string, object>>(result);
+            var data = json.Deserialize<Dictionary<string, object>>(result);
             if (closing || sync != loginSync || !accountShown) return;
             if (data.ContainsKey("finished") && (bool)data["finished"]) sync.Complete();
             if (data.ContainsKey("confirmed") && (bool)data["confirmed"]) {
@@ -1046,7 +1042,7 @@ internal partial class DesktopWindow : Form {
             }
             // The bridge runs for the life of the window and is not awaited, so Initialize returns
             // while polling goes on.
-            Task bridge = BridgeLoop();
+            _ = BridgeLoop();
         } catch (Exception e) {
             File.AppendAllText(Path.Combine(root, "data", "ui.log"), DateTime.Now.ToString("s") + " " + e.GetType().Name + ": " + e.Message + Environment.NewLine);
             MessageBox.Show(this, "桌面窗口启动失败，详情已写入 data/ui.log。请确认系统已安装 Microsoft Edge WebView2 运行时。", "映仓", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -12,10 +12,11 @@ internal class InstallGuard {
     string lockPath = Path.Combine(fullPath, "data", "instance.lock");
     try {
       if (File.Exists(lockPath)) {
-        FileStream stream = new FileStream(lockPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-        // Taking and releasing a one-byte lock throws IOException while another process holds that
-        // region, which the outer handler reports as busy (10).
-        try { stream.Lock(0, 1); stream.Unlock(0, 1); } finally { if (stream != null) stream.Dispose(); }
+        using (FileStream stream = new FileStream(lockPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite)) {
+          // Taking and releasing a one-byte lock throws IOException while another process holds that
+          // region, which the outer handler reports as busy (10).
+          stream.Lock(0, 1); stream.Unlock(0, 1);
+        }
       }
       string[] candidates = new string[] {
         "映仓.exe", "tools\\desktop\\映仓窗口.exe",
