@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-// 强制限限定于抖音聊天页及其新生成窗口导航
+// 强制限定于抖音聊天页及其新生成窗口导航
 sealed class ChatSurface : IDisposable
 {
     /// <summary>
@@ -147,9 +147,9 @@ sealed class ChatSurface : IDisposable
         Uri address;
         // True when on the platform but away from the chat list, e.g. /chat/ trims to /chat and
         // counts as the list, /video/1 does not.
-        bool official = Official(web.Source) && Uri.TryCreate(web.Source, UriKind.Absolute, out address)
+        bool awayFromList = Official(web.Source) && Uri.TryCreate(web.Source, UriKind.Absolute, out address)
             && address.AbsolutePath.TrimEnd('/') != "/chat";
-        status(id, error || failed.Contains(id), web.CanGoBack, official);
+        status(id, error || failed.Contains(id), web.CanGoBack, awayFromList);
     }
 
     internal void Navigate(string id, string action)
@@ -188,13 +188,13 @@ sealed class ChatSurface : IDisposable
                     view.Bounds = bounds;
                     using (GraphicsPath path = new GraphicsPath())
                     {
-                        const int radius = 24;
+                        const int diameter = 24;
                         // Each arc sits in a 24-pixel square at one corner, going clockwise from
                         // the top-left; CloseFigure joins the straight edges.
-                        path.AddArc(0, 0, radius, radius, 180, 90);
-                        path.AddArc(bounds.Width - radius, 0, radius, radius, 270, 90);
-                        path.AddArc(bounds.Width - radius, bounds.Height - radius, radius, radius, 0, 90);
-                        path.AddArc(0, bounds.Height - radius, radius, radius, 90, 90);
+                        path.AddArc(0, 0, diameter, diameter, 180, 90);
+                        path.AddArc(bounds.Width - diameter, 0, diameter, diameter, 270, 90);
+                        path.AddArc(bounds.Width - diameter, bounds.Height - diameter, diameter, diameter, 0, 90);
+                        path.AddArc(0, bounds.Height - diameter, diameter, diameter, 90, 90);
                         path.CloseFigure();
                         Region old = view.Region;
                         view.Region = new Region(path);
